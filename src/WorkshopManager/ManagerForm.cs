@@ -108,7 +108,7 @@ internal sealed class ManagerForm : Form
             using var dialog = new FolderBrowserDialog
             {
                 Description = "Choose the Warhammer Survivors game folder",
-                InitialDirectory = game ?? ""
+                SelectedPath = game ?? ""
             };
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
             if (!IsGame(dialog.SelectedPath))
