@@ -48,9 +48,10 @@ internal static class Brand
                     e.Graphics.FillEllipse(dots, column * step - size / 2, row * step - size / 2, size, size);
         };
         var header = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = false, BackColor = Band, Padding = new Padding(16, 10, 16, 10) };
+        var heading = new Font(form.Font.FontFamily, 14F, FontStyle.Bold);
         header.Controls.Add(tile);
-        header.Controls.Add(new Label { Text = number, AutoSize = true, Anchor = AnchorStyles.Left, ForeColor = theme.Dots, Font = new Font(form.Font.FontFamily, 14F, FontStyle.Bold) });
-        header.Controls.Add(new Label { Text = title, AutoSize = true, Anchor = AnchorStyles.Left, ForeColor = Color.White, Font = new Font(form.Font.FontFamily, 14F, FontStyle.Bold) });
+        header.Controls.Add(new Label { Text = number, AutoSize = true, Anchor = AnchorStyles.Left, ForeColor = theme.Dots, Font = heading });
+        header.Controls.Add(new Label { Text = title, AutoSize = true, Anchor = AnchorStyles.Left, ForeColor = Color.White, Font = heading });
         var body = new Panel { Dock = DockStyle.Fill };
         // Docking runs from the last control added, so the body, added first, takes what is left.
         form.Controls.Add(body);

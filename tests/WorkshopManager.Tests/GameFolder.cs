@@ -37,12 +37,13 @@ internal sealed class GameFolder : IDisposable
     internal void Managed(string mode)
     {
         string plugin = mode == "shared" ? At("BepInEx/plugins/SurvivorsWorkshop.dll") : Path.Combine(Area, "BepInEx/plugins/SurvivorsWorkshop.dll");
+        byte[] bytes = Plugin();
         Directory.CreateDirectory(Path.GetDirectoryName(plugin)!);
-        File.WriteAllBytes(plugin, Plugin());
+        File.WriteAllBytes(plugin, bytes);
         Directory.CreateDirectory(Area);
         File.WriteAllText(Path.Combine(Area, "ownership.txt"), mode);
         using SHA256 sha = SHA256.Create();
-        File.WriteAllText(Path.Combine(Area, "plugin.sha256"), BitConverter.ToString(sha.ComputeHash(Plugin())).Replace("-", ""));
+        File.WriteAllText(Path.Combine(Area, "plugin.sha256"), BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", ""));
     }
 
     public void Dispose() => Directory.Delete(Steam, true);
