@@ -106,9 +106,10 @@ internal sealed class Install(string game)
     /// </summary>
     private static void WriteReceipt(string path, string hash) { string work = path + "." + Guid.NewGuid().ToString("N"); try { File.WriteAllText(work, hash); File.Move(work, path, true); } finally { File.Delete(work); } }
     /// <summary>
-    /// Only a process running this folder's exe blocks. Copies of the game elsewhere are ignored.
+    /// Only a process running this folder's exe blocks. Copies of the game elsewhere, and processes
+    /// that cannot be inspected or have exited, are ignored.
     /// </summary>
-    private void Check() { if (!File.Exists(At(GameExe)) || !File.Exists(At("GameAssembly.dll"))) throw new IOException("Choose the folder containing WarhammerSurvivors.exe."); foreach (Process p in Process.GetProcessesByName("WarhammerSurvivors")) using (p) if (string.Equals(p.MainModule?.FileName, At(GameExe), StringComparison.OrdinalIgnoreCase)) throw new IOException("Close this copy of Warhammer Survivors and try again."); }
+    private void Check() { if (!File.Exists(At(GameExe)) || !File.Exists(At("GameAssembly.dll"))) throw new IOException("Choose the folder containing WarhammerSurvivors.exe."); foreach (Process p in Process.GetProcessesByName("WarhammerSurvivors")) using (p) { string? file; try { file = p.MainModule?.FileName; } catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception) { continue; } if (string.Equals(file, At(GameExe), StringComparison.OrdinalIgnoreCase)) throw new IOException("Close this copy of Warhammer Survivors and try again."); } }
     private static IDisposable TakeLock(string game)
     {
         // The name comes from the full, upper-cased path, so relative or differently cased
