@@ -15,17 +15,17 @@ internal static class Program
         Priralor.Updater.AwaitPrevious();
         if (args is { Length: 2 } && args[0] == "--preview")
         {
-            string mode = args[1];
+            string output = args[1];
             ApplicationConfiguration.Initialize();
-            Priralor.Brand.Preview(new ManagerForm(), mode);
+            Priralor.Brand.Preview(new ManagerForm(), output);
             return 0;
         }
         if (args is { Length: 3 } && args[0] == "--check-layout")
         {
-            string expected = args[1], mode = args[2];
+            string percent = args[1], output = args[2];
             ApplicationConfiguration.Initialize();
             using (ManagerForm form = new())
-                form.CheckLayout(int.Parse(expected), mode);
+                form.CheckLayout(int.Parse(percent), output);
             return 0;
         }
         if (args is { Length: 3 } && args[0] == "--diagnostics")
