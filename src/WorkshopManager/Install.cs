@@ -69,7 +69,7 @@ internal sealed class Install(string game)
     /// <summary>
     /// Mode is non-null here because Verify has already thrown otherwise.
     /// </summary>
-    internal void VerifyAll() { Verify(); var mode = Mode(); if (!HasCurrentPlugin(mode!)) throw new IOException("Click Update plugin to install the version included with this manager."); }
+    internal void VerifyAll() { Verify(); if (!HasCurrentPlugin(Mode()!)) throw new IOException("Click Update plugin to install the version included with this manager."); }
     internal void UpdatePlugin()
     {
         // The lock comes first, then the check that this game copy is closed, so neither another
@@ -285,10 +285,10 @@ internal sealed class Install(string game)
     }
     internal WorkshopState Inspect()
     {
-        string modeName = Mode()!;
+        string? modeName = Mode();
         string installed = "Not installed";
         if (modeName is not null)
-        { string plugin = PluginPath(modeName!); try { installed = AssemblyName.GetAssemblyName(plugin).Version?.ToString(3) ?? "Unknown"; } catch (Exception e) when (e is IOException or UnauthorizedAccessException or BadImageFormatException) { installed = "Unknown"; } }
+        { string plugin = PluginPath(modeName); try { installed = AssemblyName.GetAssemblyName(plugin).Version?.ToString(3) ?? "Unknown"; } catch (Exception e) when (e is IOException or UnauthorizedAccessException or BadImageFormatException) { installed = "Unknown"; } }
         string build = "Unknown";
         // The manifest is read two levels above the game folder. The build is used only if its
         // installdir names this folder.
