@@ -1,12 +1,11 @@
 using System.Diagnostics;
-using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace WorkshopManager;
 
@@ -296,8 +295,8 @@ internal sealed class Install(string game)
         if (File.Exists(manifest))
         {
             string text = File.ReadAllText(manifest);
-            if (System.Text.RegularExpressions.Regex.IsMatch(text, "\"installdir\"\\s+\"" + System.Text.RegularExpressions.Regex.Escape(Path.GetFileName(game)!) + "\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
-            { var match = System.Text.RegularExpressions.Regex.Match(text, "\"buildid\"\\s+\"([0-9]+)\""); if (match.Success) build = match.Groups[1].Value; }
+            if (Regex.IsMatch(text, "\"installdir\"\\s+\"" + Regex.Escape(Path.GetFileName(game)!) + "\"", RegexOptions.IgnoreCase))
+            { var match = Regex.Match(text, "\"buildid\"\\s+\"([0-9]+)\""); if (match.Success) build = match.Groups[1].Value; }
         }
         string running = "Game closed";
         bool games = false;
@@ -325,7 +324,7 @@ internal sealed class Install(string game)
                         // As a fallback, the loader's loading line counts only if the log was
                         // created after this process started.
                         if (File.GetCreationTimeUtc(log) >= candidate.StartTime.ToUniversalTime() &&
-                            System.Text.RegularExpressions.Regex.Match(line, @"Loading \[Survivors Workshop (\d+\.\d+\.\d+)\]") is { Success: true } match)
+                            Regex.Match(line, @"Loading \[Survivors Workshop (\d+\.\d+\.\d+)\]") is { Success: true } match)
                             running = match.Groups[1].Value;
                         if (line.Contains("Workshop received its first game frame.")) break;
                     }
