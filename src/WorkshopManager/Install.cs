@@ -83,19 +83,19 @@ internal sealed class Install(string game)
         // The receipt holds the hash we last installed. A plugin matching neither that nor the new
         // hash was changed by the user and is kept.
         if (File.Exists(path) && !Matches(path, File.ReadAllText(receipt))) throw new IOException("The installed plugin changed outside Workshop. Kept " + path);
-        string secure = Private(Guid.NewGuid().ToString("N") + ".pending"), previous = secure + ".previous"; bool replaced = false;
+        string pending = Private(Guid.NewGuid().ToString("N") + ".pending"), previous = pending + ".previous"; bool replaced = false;
         try
         {
-            WriteNew(secure, plugin);
+            WriteNew(pending, plugin);
             // File.Replace keeps the old plugin as previous for rollback. A first install has
             // nothing to replace.
-            if (File.Exists(path)) File.Replace(secure, path, previous); else { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.Move(secure, path); }
+            if (File.Exists(path)) File.Replace(pending, path, previous); else { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.Move(pending, path); }
             // replaced is set before verification, so a failing VerifyAll or receipt write
             // restores the old plugin, or deletes the new one if there was none.
             replaced = true; VerifyAll(); WriteReceipt(receipt, hash);
         }
         catch { if (replaced && File.Exists(previous)) File.Move(previous, path, true); else if (replaced) File.Delete(path); throw; }
-        finally { File.Delete(secure); }
+        finally { File.Delete(pending); }
         // The backup is dropped only on success. On failure it has already been moved back.
         File.Delete(previous);
     }
@@ -299,7 +299,7 @@ internal sealed class Install(string game)
             { var match = Regex.Match(text, "\"buildid\"\\s+\"([0-9]+)\""); if (match.Success) build = match.Groups[1].Value; }
         }
         string running = "Game closed";
-        bool games = false;
+        bool gameOpen = false;
         foreach (Process candidate in Process.GetProcessesByName("WarhammerSurvivors"))
         {
             using (candidate)
@@ -307,7 +307,7 @@ internal sealed class Install(string game)
                 try
                 {
                     if (!string.Equals(candidate.MainModule?.FileName, At(GameExe), StringComparison.OrdinalIgnoreCase)) continue;
-                    games = true; running = "Unknown";
+                    gameOpen = true; running = "Unknown";
                     string? log = LogPath();
                     if (log is null || !File.Exists(log)) break;
                     using FileStream stream = new(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
@@ -332,9 +332,9 @@ internal sealed class Install(string game)
                     break;
                 }
                 catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
-                { if (!games) running = "Unknown"; }
+                { if (!gameOpen) running = "Unknown"; }
             }
         }
-        return new(installed, running, build, games);
+        return new(installed, running, build, gameOpen);
     }
 }
