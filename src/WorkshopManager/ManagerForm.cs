@@ -300,7 +300,7 @@ internal sealed class ManagerForm : Form
     }
 
     private static bool IsGame(string? path) => path is not null &&
-        File.Exists(Path.Combine(path, "WarhammerSurvivors.exe")) &&
+        File.Exists(Path.Combine(path, Install.GameExe)) &&
         File.Exists(Path.Combine(path, "GameAssembly.dll"));
 
     private void Open(string target)

@@ -75,7 +75,7 @@ internal static class Program
             // fails the exe check.
             string name = Regex.Match(File.ReadAllText(manifest), @"""installdir""\s+""([^""]+)""").Groups[1].Value;
             string candidate = Path.GetFullPath(Path.Combine(apps, "common", name));
-            if (File.Exists(Path.Combine(candidate, "WarhammerSurvivors.exe"))) return candidate;
+            if (File.Exists(Path.Combine(candidate, Install.GameExe))) return candidate;
         }
         return null;
     }
